@@ -513,9 +513,9 @@ namespace ServiceRestarter
                         foreach (var subKeyName in subKeys)
                         {
                             
-                            if (subKeyName.StartsWith("S-1-5-18") || 
-                                subKeyName.StartsWith("S-1-5-19") || 
-                                subKeyName.StartsWith("S-1-5-20"))
+                            if (subKeyName.StartsWith("S-1-5-18", StringComparison.OrdinalIgnoreCase) || 
+                                subKeyName.StartsWith("S-1-5-19", StringComparison.OrdinalIgnoreCase) || 
+                                subKeyName.StartsWith("S-1-5-20", StringComparison.OrdinalIgnoreCase))
                             {
                                 continue; 
                             }
