@@ -61,9 +61,10 @@ namespace System.ServiceProcess
 
         private void Change(ServiceControllerStatus from, ServiceControllerStatus to)
         {
-            if (Status != from)
+            var status = Status;
+            if (status != from)
             {
-                throw new InvalidOperationException($"Cannot change {ServiceName} service to {to}: it is {Status}.");
+                throw new InvalidOperationException($"Cannot change {ServiceName} service to {to}: it is {status}.");
             }
             File.AppendAllText(StatusFile, to + Environment.NewLine);
         }

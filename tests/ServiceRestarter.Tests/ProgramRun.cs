@@ -61,18 +61,20 @@ namespace ServiceRestarter.Tests
 
         public void SetValue(string key, string name, string type, string value)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ValuesFile(key)));
-            var values = File.Exists(ValuesFile(key)) ? File.ReadAllText(ValuesFile(key)).Replace("</values>", "") : "<values>";
-            File.WriteAllText(ValuesFile(key), $"{values}<value name=\"{name}\" type=\"{type}\">{SecurityElement.Escape(value)}</value></values>");
+            var file = ValuesFile(key);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var values = File.Exists(file) ? File.ReadAllText(file).Replace("</values>", "") : "<values>";
+            File.WriteAllText(file, $"{values}<value name=\"{name}\" type=\"{type}\">{SecurityElement.Escape(value)}</value></values>");
         }
 
         public string Value(string key, string name)
         {
-            if (!File.Exists(ValuesFile(key)))
+            var file = ValuesFile(key);
+            if (!File.Exists(file))
             {
                 return null;
             }
-            return XDocument.Load(ValuesFile(key)).Root.Elements("value").Where(v => (string)v.Attribute("name") == name)
+            return XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name)
                 .Select(v => v.Attribute("type").Value + ":" + v.Value).FirstOrDefault();
         }
 
