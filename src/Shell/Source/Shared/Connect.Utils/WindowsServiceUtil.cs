@@ -28,14 +28,14 @@ namespace ServiceRestarter
         public static void RestartService(string serviceName, int timeoutMilliseconds)
         {
             System.ServiceProcess.ServiceController serviceController = new System.ServiceProcess.ServiceController(serviceName);
-            int tickCount = Environment.TickCount;
+            int startTickCount = Environment.TickCount;
             TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
             serviceController.Stop();
             serviceController.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, timeout);
 
-            int tickCount2 = Environment.TickCount;
-            timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (tickCount2 - tickCount));
+            int stoppedTickCount = Environment.TickCount;
+            timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stoppedTickCount - startTickCount));
             serviceController.Start();
             serviceController.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, timeout);
         }
