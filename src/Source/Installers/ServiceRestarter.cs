@@ -48,7 +48,7 @@ namespace ServiceRestarter
                 logger.Open(logFullPath);
                 canLog = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -650,7 +650,7 @@ namespace ServiceRestarter
                     {
                         if (canLog)
                         {
-                            logger?.Log($"Waiting {5} seconds before retry...");
+                            logger?.Log("Waiting 5 seconds before retry...");
                         }
                         Thread.Sleep(5000);
                     }
