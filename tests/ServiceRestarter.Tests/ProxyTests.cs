@@ -8,7 +8,7 @@ namespace ServiceRestarter.Tests
     {
         private const string TeamViewer = @"LocalMachine\SOFTWARE\TeamViewer";
         private const string TeamViewer32 = @"LocalMachine\SOFTWARE\WOW6432Node\TeamViewer";
-        private const string Oblerel = @"LocalMachine\SOFTWARE\OblerelConnect\ProxySettings";
+        private const string MachineProxySettings = @"LocalMachine\SOFTWARE\OblerelConnect\ProxySettings";
         private const string UserProxySettings = @"\SOFTWARE\OblerelConnect\ProxySettings";
         private const string ManualProxy = "{\"ProxyType\":2,\"ProxyAddress\":\"proxy.example\",\"Port\":3128,\"Username\":\"bob\"}";
 
@@ -35,7 +35,7 @@ namespace ServiceRestarter.Tests
                     Assert.Equal("string:proxy.example:3128", run.Value(key, "Proxy_IP"));
                 }
                 Assert.False(File.Exists(file));
-                Assert.Null(run.Value(Oblerel, "ProxyConfig"));
+                Assert.Null(run.Value(MachineProxySettings, "ProxyConfig"));
             }
         }
 
@@ -48,8 +48,8 @@ namespace ServiceRestarter.Tests
 
                 Assert.Equal(0, run.Run("--proxy-file", run.ProxyFile(ManualProxy), "--update-oblerel-registry"));
 
-                Assert.Equal("string:{\"ProxyType\":2,\"ProxyAddress\":\"proxy.example\",\"Port\":3128}", run.Value(Oblerel, "ProxyConfig"));
-                Assert.Equal("string:user-blob", run.Value(Oblerel, "ProxyCredentials"));
+                Assert.Equal("string:{\"ProxyType\":2,\"ProxyAddress\":\"proxy.example\",\"Port\":3128}", run.Value(MachineProxySettings, "ProxyConfig"));
+                Assert.Equal("string:user-blob", run.Value(MachineProxySettings, "ProxyCredentials"));
             }
         }
 
@@ -108,8 +108,8 @@ namespace ServiceRestarter.Tests
 
                 run.Run("-p", run.ProxyFile(ManualProxy), "-ubr");
 
-                Assert.NotNull(run.Value(Oblerel, "ProxyConfig"));
-                Assert.Null(run.Value(Oblerel, "ProxyCredentials"));
+                Assert.NotNull(run.Value(MachineProxySettings, "ProxyConfig"));
+                Assert.Null(run.Value(MachineProxySettings, "ProxyCredentials"));
             }
         }
     }
